@@ -27,6 +27,7 @@ namespace UnicViewInstaller
 
             DataContext = dataContext;
             _dataContext!.CloseGUIRequestedEvent += DataContextOnCloseGUIRequestedEvent;
+            Loaded += (_, _) => _dataContext!.OnLoadedCommand.Execute(null);
         }
 
         private void DataContextOnCloseGUIRequestedEvent(object? sender, EventArgs e)
@@ -37,7 +38,7 @@ namespace UnicViewInstaller
 
         private void HideGUI()
         {
-            Visibility = Visibility.Hidden;
+            Dispatcher.Invoke(() => Visibility = Visibility.Hidden);
         }
 
         private void ShowGUI(object sender, RoutedEventArgs e)

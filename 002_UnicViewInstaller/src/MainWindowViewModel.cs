@@ -123,6 +123,11 @@ namespace UnicViewInstaller
             }
 
             _IsCheckingVersionAndUpdating = false;
+            _applicationStartEvents.ForEach(x =>
+            {
+                StartApplication(x.ApplicationApiIdentifier, x.CommandLineArguments);
+            });
+            _applicationStartEvents.Clear();
         }
 
         private async Task OnLoaded()
@@ -134,10 +139,6 @@ namespace UnicViewInstaller
                     .Select(x => new ApplicationViewModel(x, _httpRequester, _ipcManager, _registryPathManager, ConsoleLogger, _logger))
                     .ToList();
                 await CheckApplicationsVersionsAndUpdateAsync();
-                _applicationStartEvents.ForEach(x =>
-                {
-                    StartApplication(x.ApplicationApiIdentifier, x.CommandLineArguments);
-                });
             }
             catch (Exception exception)
             {
