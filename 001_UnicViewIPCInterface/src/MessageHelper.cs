@@ -25,7 +25,14 @@ internal sealed class MessageHelper
     public IIpcMessage? JsonBytesToIpcMessage(byte[] jsonBytes)
     {
         var json = Encoding.UTF8.GetString(jsonBytes);
-        return JsonConvert.DeserializeObject(json, _serializerSettings) as IIpcMessage;
+        try
+        {
+            return JsonConvert.DeserializeObject(json, _serializerSettings) as IIpcMessage;
+        }
+        catch (JsonException)
+        {
+            return null;
+        }
     }
 
     private sealed class IpcMessageSerializationBinder : ISerializationBinder

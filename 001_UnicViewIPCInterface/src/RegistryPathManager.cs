@@ -41,6 +41,7 @@ public sealed class RegistryPathManager
     /// </summary>
     public string GetPath(string applicationApiIdentifier)
     {
-        return Registry.CurrentUser.OpenSubKey(RegistryKey).GetValue(applicationApiIdentifier)!.ToString()!;
+        using RegistryKey? key = Registry.CurrentUser.OpenSubKey(RegistryKey);
+        return key.GetValue(applicationApiIdentifier)!.ToString()!;
     }
 }

@@ -111,13 +111,20 @@ namespace UnicViewInstaller
 
         private static async Task UpdateMyApp()
         {
-            using var mgr = new UpdateManager("https://licensing.example/uvs-updater/versioning/unicviewinstaller/download/");
-            var updateInfo = await mgr.UpdateApp();
-
-            if (updateInfo != null)
+            try
             {
-                Log.Information("Restarting to apply self update.");
-                UpdateManager.RestartApp();
+                using var mgr = new UpdateManager("https://licensing.example/uvs-updater/versioning/unicviewinstaller/download/");
+                var updateInfo = await mgr.UpdateApp();
+
+                if (updateInfo != null)
+                {
+                    Log.Information("Restarting to apply self update.");
+                    UpdateManager.RestartApp();
+                }
+            }
+            catch (Exception exception)
+            {
+                Log.Error(exception, "Failed to update UnicView Installer.");
             }
         }
 

@@ -282,7 +282,7 @@ namespace UnicViewInstaller
 
         private bool CanOpen()
         {
-            return !CanUpdate();
+            return CanUninstall() && !CanUpdate();
         }
 
         private Task Open()
@@ -291,7 +291,7 @@ namespace UnicViewInstaller
             _logger.LogInformation("Manually starting application: {application}.", applicationIdentifier);
             return Task.Run(() =>
             {
-                return Process.Start(_registryPathManager.GetPath(applicationIdentifier));
+                Process.Start(_registryPathManager.GetPath(applicationIdentifier))?.Dispose();
             });
         }
 
@@ -339,10 +339,10 @@ namespace UnicViewInstaller
             string[] installedVersions = installedVersion.Split(".");
             string[] latestVersions = latestVersion.Split(".");
 
-            for (int i = 0; i < installedVersions.Length; i++)
+            for (int i = 0; i < Math.Max(installedVersions.Length, latestVersions.Length); i++)
             {
-                int installedVersionPart = int.Parse(installedVersions[i]);
-                int latestVersionPart = int.Parse(latestVersions[i]);
+                int installedVersionPart = i < installedVersions.Length ? int.Parse(installedVersions[i]) : 0;
+                int latestVersionPart = i < latestVersions.Length ? int.Parse(latestVersions[i]) : 0;
 
                 if (installedVersionPart < latestVersionPart)
                 {
@@ -365,11 +365,11 @@ namespace UnicViewInstaller
             string registry_key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
             using var key = Registry.CurrentUser.OpenSubKey(registry_key);
             string version = "";
-            foreach (string subkey_name in key.GetSubKeyNames())
+            foreach (string subkey_name in key?.GetSubKeyNames() ?? Array.Empty<string>())
             {
                 if (subkey_name.Contains(applicationAppId))
                 {
-                    var subkey = key.OpenSubKey(subkey_name);
+                    using var subkey = key.OpenSubKey(subkey_name);
                     object display_version = subkey.GetValue("DisplayVersion");
                     version = $"{display_version}";
                     break;
@@ -388,7 +388,7 @@ namespace UnicViewInstaller
             {
                 if (subkey_name.Contains(applicationAppId))
                 {
-                    RegistryKey subkey = key.OpenSubKey(subkey_name);
+                    using RegistryKey subkey = key.OpenSubKey(subkey_name);
                     object command = subkey.GetValue("UninstallString");
                     return command?.ToString();
                 }
@@ -411,6 +411,7 @@ namespace UnicViewInstaller
             InstallCommand.NotifyCanExecuteChanged();
             UninstallCommand.NotifyCanExecuteChanged();
             UpdateCommand.NotifyCanExecuteChanged();
+            OpenApplicationCommand.NotifyCanExecuteChanged();
 
             _logger.LogInformation("Finished checking application version.");
         }
@@ -489,7 +490,7 @@ namespace UnicViewInstaller
                     CreateNoWindow = true
                 };
 
-                var process = new Process() 
+                using var process = new Process() 
                 { 
                     StartInfo = processInfo, 
                     EnableRaisingEvents = true, 
@@ -508,6 +509,7 @@ namespace UnicViewInstaller
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to install application");
+                DownloadProgressVisibility = Visibility.Hidden;
             }
 
             _isInstalling = false;
@@ -533,7 +535,7 @@ namespace UnicViewInstaller
                 CreateNoWindow = true,
             };
 
-            var process = new Process()
+            using var process = new Process()
             {
                 StartInfo = processInfo,
                 EnableRaisingEvents = true,

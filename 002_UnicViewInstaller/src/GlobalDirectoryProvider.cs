@@ -22,7 +22,7 @@ public sealed class GlobalDirectoryProvider
             .WaitAndRetry(_maxRetryAttempts,
                 retryAttempt => TimeSpan.FromMilliseconds(10), (exception, timeSpan, retryCount, context) =>
                 {
-                    _logger.LogError(exception, "Retry #{retryCount} due to {exceptionMessage}", retryCount,
+                    _logger?.LogError(exception, "Retry #{retryCount} due to {exceptionMessage}", retryCount,
                         exception.Message);
                 });
     }

@@ -71,6 +71,7 @@ namespace UnicViewInstaller
             catch (OperationCanceledException e)
             {
                 _logger.LogInformation(e, "Download canceled.");
+                throw;
             }
 
             return installerFilepath;

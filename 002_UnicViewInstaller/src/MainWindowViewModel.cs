@@ -111,23 +111,35 @@ namespace UnicViewInstaller
 
         private async void TimerElapsed(object? sender, EventArgs eventArgs)
         {
-            await CheckApplicationsVersionsAndUpdateAsync();
+            try
+            {
+                await CheckApplicationsVersionsAndUpdateAsync();
+            }
+            catch (Exception exception)
+            {
+                _logger.LogError(exception, "Failed to check applications.");
+            }
         }
 
         private async Task CheckApplicationsVersionsAndUpdateAsync()
         {
             _IsCheckingVersionAndUpdating = true;
-            foreach (var applicationViewModel in ApplicationViewModels)
+            try
             {
-                await applicationViewModel.CheckVersionAndUpdateAsync();
+                foreach (var applicationViewModel in ApplicationViewModels)
+                {
+                    await applicationViewModel.CheckVersionAndUpdateAsync();
+                }
             }
-
-            _IsCheckingVersionAndUpdating = false;
-            _applicationStartEvents.ForEach(x =>
+            finally
             {
-                StartApplication(x.ApplicationApiIdentifier, x.CommandLineArguments);
-            });
-            _applicationStartEvents.Clear();
+                _IsCheckingVersionAndUpdating = false;
+                _applicationStartEvents.ForEach(x =>
+                {
+                    StartApplication(x.ApplicationApiIdentifier, x.CommandLineArguments);
+                });
+                _applicationStartEvents.Clear();
+            }
         }
 
         private async Task OnLoaded()

@@ -1,5 +1,4 @@
 using System.Text;
-using Newtonsoft.Json;
 using UnicViewIPCInterface;
 using Xunit;
 
@@ -7,13 +6,25 @@ namespace UnicViewIPCInterface.Tests;
 
 public class MessageHelperTests
 {
+    public sealed class ForeignType
+    {
+        public static bool Created;
+
+        public ForeignType()
+        {
+            Created = true;
+        }
+    }
+
     [Fact]
-    public void PayloadOfForeignTypeIsRefusedAndUntypedOneIsNull()
+    public void ForeignMalformedAndUntypedPayloadsAreNullAndForeignTypeIsNeverCreated()
     {
         var helper = new MessageHelper();
-        var foreign = "{\"$type\":\"System.Version, mscorlib\"}";
+        var foreign = "{\"$type\":\"" + typeof(ForeignType).AssemblyQualifiedName + "\"}";
 
-        Assert.Throws<JsonSerializationException>(() => helper.JsonBytesToIpcMessage(Encoding.UTF8.GetBytes(foreign)));
+        Assert.Null(helper.JsonBytesToIpcMessage(Encoding.UTF8.GetBytes(foreign)));
+        Assert.False(ForeignType.Created);
+        Assert.Null(helper.JsonBytesToIpcMessage(Encoding.UTF8.GetBytes("{not json")));
         Assert.Null(helper.JsonBytesToIpcMessage(Encoding.UTF8.GetBytes("{\"SourceApplicationApiIdentifier\":\"a\"}")));
     }
 }
