@@ -132,7 +132,7 @@ namespace UnicViewInstaller
         {
             Log.Information("Registering path.");
 
-            _registryPathManager.SetPath("unicviewinstaller", SquirrelRuntimeInfo.EntryExePath);
+            _registryPathManager.SetPath(DefaultApplicationApiIdentifiers.UnicViewInstaller, SquirrelRuntimeInfo.EntryExePath);
         }
 
         public IContainer ConfigureAndBuildIoCContainer()
@@ -170,7 +170,7 @@ namespace UnicViewInstaller
             LoggerConfiguration loggerConfiguration = new LoggerConfiguration()
                 .MinimumLevel.Information()
                 .Enrich.WithProperty("applicationName", "UnicView Installer")
-                .Enrich.WithProperty("applicationApiIdentifier", "unicviewinstaller")
+                .Enrich.WithProperty("applicationApiIdentifier", DefaultApplicationApiIdentifiers.UnicViewInstaller)
                 .Enrich.WithProperty("applicationVersion", ApplicationVersionHelper.GetVersionString())
                 .Enrich.WithProperty("operatingSystemInfo", osInfo.VersionString)
                 .Enrich.WithProperty("processorArchitecture", architecture)

@@ -6,7 +6,7 @@ namespace UnicViewInstaller
 {
     public class IpcManager
     {
-        private const string ThisApplicationApiIdentifier = "unicviewinstaller";
+        private const string ThisApplicationApiIdentifier = DefaultApplicationApiIdentifiers.UnicViewInstaller;
         private readonly IIpcMessageBus _installerStateBus;
         private readonly IIpcMessageBus _applicationStateBus;
         private readonly ManualResetEvent _waitEvent = new(false);
@@ -17,10 +17,10 @@ namespace UnicViewInstaller
 
         public IpcManager()
         {
-            _installerStateBus = new IpcMessageBus("InstallerState");
+            _installerStateBus = new IpcMessageBus(DefaultChannels.InstallerState);
             _installerStateBus.MessageReceived += OnInstallerStateBusMessageReceived;
 
-            _applicationStateBus = new IpcMessageBus("ApplicationState");
+            _applicationStateBus = new IpcMessageBus(DefaultChannels.ApplicationState);
             _applicationStateBus.MessageReceived += OnApplicationStateBusMessageReceived;
         }
 
