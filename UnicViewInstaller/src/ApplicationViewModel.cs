@@ -29,7 +29,7 @@ namespace UnicViewInstaller
         private bool _isInstalling;
 
         private readonly IpcManager _ipcManager;
-        private readonly UnicViewIPCInterface.RegistryPathManager _registryPathManager;
+        private readonly RegistryPathManager _registryPathManager;
         private readonly IConsoleLogger _consoleLogger;
 
         private string _openApplicationButtonString = "Open";
@@ -134,7 +134,7 @@ namespace UnicViewInstaller
                
                 if (!IsVersionUpdateNeeded()) //check if the installed version is less than latest version
                 {
-                    return $"Already up to date!";
+                    return "Already up to date!";
                 }
 
                 return $"Update to {LatestVersionString}!";
@@ -453,9 +453,7 @@ namespace UnicViewInstaller
             DownloadProgressVisibility = Visibility.Visible;
             DownloadProgressValue = 0;
 
-            string UacFlags = "/CURRENTUSER";
-
-            string arguments = $"{UacFlags}";
+            string arguments = "/CURRENTUSER";
 
             if (isSilentInstall)
             {

@@ -53,8 +53,8 @@ public class DownloadService : IDownloadService
                 totalBytesRead += bytesRead;
                 if (totalBytes.HasValue)
                 {
-                    var precentage = (int)((double)totalBytesRead / totalBytes.Value * 100);
-                    progress.Report(precentage);
+                    var percentage = (int)((double)totalBytesRead / totalBytes.Value * 100);
+                    progress.Report(percentage);
                 }
             }
         });

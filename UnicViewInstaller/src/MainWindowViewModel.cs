@@ -43,7 +43,7 @@ namespace UnicViewInstaller
 
         public ICommand OpenLogDirectoryCommand { get; }
 
-        private bool _IsCheckingVersionAndUpdating;
+        private bool _isCheckingVersionAndUpdating;
         private List<ApplicationStartEventArgs> _applicationStartEvents = new();
 
         public string Version => ApplicationVersionHelper.GetVersionString();
@@ -89,7 +89,7 @@ namespace UnicViewInstaller
 
         private void OnStartApplicationEvent(object? sender, ApplicationStartEventArgs e)
         {
-            if (_IsCheckingVersionAndUpdating)
+            if (_isCheckingVersionAndUpdating)
             {
                 Log.Information("Adding application start to initialization list {app}", e.ApplicationApiIdentifier);
                 _applicationStartEvents.Add(e);
@@ -123,7 +123,7 @@ namespace UnicViewInstaller
 
         private async Task CheckApplicationsVersionsAndUpdateAsync()
         {
-            _IsCheckingVersionAndUpdating = true;
+            _isCheckingVersionAndUpdating = true;
             try
             {
                 foreach (var applicationViewModel in ApplicationViewModels)
@@ -133,7 +133,7 @@ namespace UnicViewInstaller
             }
             finally
             {
-                _IsCheckingVersionAndUpdating = false;
+                _isCheckingVersionAndUpdating = false;
                 _applicationStartEvents.ForEach(x =>
                 {
                     StartApplication(x.ApplicationApiIdentifier, x.CommandLineArguments);
